@@ -1,0 +1,8 @@
+using System;
+
+namespace Solverel.Vivaldi.Domain
+{
+    public class DocumentNotExistException : Exception
+    {
+    }
+}

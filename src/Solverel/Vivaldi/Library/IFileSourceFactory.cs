@@ -1,0 +1,9 @@
+using System;
+
+namespace Solverel.Vivaldi.Library
+{
+    public interface IFileSourceFactory
+    {
+        IFileSource GetFileSource(Uri uri);
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Solverel.Vivaldi.Library
+{
+    public interface IUriTransform
+    {
+        bool AppliesTo(Uri uri);
+
+        string Transform(Uri uri);
+    }
+}
