@@ -23,8 +23,8 @@ namespace LibraryDB
         }
 
         public string GetExtension(Uri uri){
-            // Includes the leading dot, e.g. .pdf.
-            return Path.GetExtension(uri.LocalPath);
+            // Without the leading dot, e.g. pdf, the form stored in mobject.typ.
+            return Path.GetExtension(uri.LocalPath).TrimStart('.');
         }
     }
 }
