@@ -1,0 +1,2 @@
+-- The database that the harvester fills.
+CREATE TABLE Document (protocol_id INTEGER, url TEXT, xml TEXT, blob BLOB);
