@@ -22,6 +22,11 @@ namespace MarcSqlHarvester.Tests
             TdsServer.Start(1433, data);
         }
 
+        /// <summary>Makes sure the stand-in runs; the static constructor does the work once.</summary>
+        public static void Start()
+        {
+        }
+
         /// <summary>Runs SQL with the values as @p0, @p1, ... and gives its first row, if any.</summary>
         public static object[] Row(string database, string sql, params object[] values)
         {
@@ -50,10 +55,14 @@ namespace MarcSqlHarvester.Tests
     {
         static readonly XNamespace Mods = "http://www.loc.gov/mods/v3";
 
+        public LibraryTests()
+        {
+            StandIn.Start();
+        }
+
         [Fact]
         public void MetadataRepositoryGivesModsOfTheOneMatchingRecord()
         {
-            StandIn.Row("marc", "select 1");
             var repository = new MarcSQLMetadataRepository(new MarcSQLUriTransform());
 
             var mods = repository.GetByUrl(new Uri("http://library/docs/a1.pdf"));

@@ -8,6 +8,11 @@ namespace MarcSqlHarvester.Tests
 {
     public class ProgramTests
     {
+        public ProgramTests()
+        {
+            StandIn.Start();
+        }
+
         /// <summary>Runs the program's Main as the command line does and returns what it printed.</summary>
         internal static string[] Run(params string[] args)
         {
@@ -28,7 +33,6 @@ namespace MarcSqlHarvester.Tests
         /// <summary>Harvests the addresses from a new working folder into the stand-in's documents.</summary>
         static string[] Harvest(params string[] addresses)
         {
-            StandIn.Row("documents", "select 1");
             Environment.CurrentDirectory = Directory.CreateTempSubdirectory().FullName;
             File.WriteAllLines(@"settings\connection.txt", new[] { "# Document database", "127.0.0.1,1433", "documents", "sa", "sa" });
             File.WriteAllLines(@"docLists\marcSql.txt", addresses);
