@@ -184,16 +184,21 @@ namespace SqlServer
                 position += 2 + (type == NVarChar ? 5 : 0);
                 if (maxLength == 0xFFFF)
                 {
-                    var total = BitConverter.ToUInt64(data, position);
+                    var isNull = BitConverter.ToUInt64(data, position) == ulong.MaxValue;
                     position += 8;
-                    var chunks = new MemoryStream();
-                    for (int chunk; total != ulong.MaxValue && (chunk = BitConverter.ToInt32(data, position)) > 0; position += chunk)
+                    bytes = null;
+                    if (!isNull)
                     {
+                        // Chunks, each led by its length, up to one of length 0.
+                        var chunks = new MemoryStream();
+                        for (int chunk; (chunk = BitConverter.ToInt32(data, position)) > 0; position += chunk)
+                        {
+                            position += 4;
+                            chunks.Write(data, position, chunk);
+                        }
                         position += 4;
-                        chunks.Write(data, position, chunk);
+                        bytes = chunks.ToArray();
                     }
-                    position += total == ulong.MaxValue ? 0 : 4;
-                    bytes = total == ulong.MaxValue ? null : chunks.ToArray();
                 }
                 else
                 {
