@@ -27,13 +27,13 @@ namespace MarcSqlHarvester
             }
 
             var configName = args[0];
-            var fileNameTemplate = args[1];
+            var fileNameField = args[1];
             string line = null;
             XElement metadata = null;
             var uriTransform = new MarcSQLUriTransform();
             var metaRepository = new MarcSQLMetadataRepository(uriTransform);
             metaRepository.ConnectionStringName = configName;
-            metaRepository.FileNameField = fileNameTemplate;
+            metaRepository.FileNameField = fileNameField;
             string connString = null;
             try
             {
