@@ -51,12 +51,9 @@ namespace MarcSqlHarvester
                         }
                     }
                     var dataSource = current;
-                    current = settingsReader.ReadLine();
-                    var initCat = current;
-                    current = settingsReader.ReadLine();
-                    var userId = current;
-                    current = settingsReader.ReadLine();
-                    var password = current;
+                    var initCat = settingsReader.ReadLine();
+                    var userId = settingsReader.ReadLine();
+                    var password = settingsReader.ReadLine();
 
                     connString = string.Format(connStringFormat,
                                                     dataSource,
